@@ -1,0 +1,230 @@
+using MivaDex.ElviVan;
+using System;
+using System.Collections.Generic;
+using System.Management;
+
+internal class BluetoothPortFinder : PortFinderBase
+{
+	private struct DeviceRecord
+	{
+		private UsbDeviceInfo port;
+
+		private string address;
+
+		public UsbDeviceInfo Port
+		{
+			get
+			{
+				return this.port;
+			}
+			set
+			{
+				this.port = value;
+			}
+		}
+
+		public string Address
+		{
+			get
+			{
+				return this.address;
+			}
+			set
+			{
+				this.address = value;
+			}
+		}
+
+		public DeviceRecord(UsbDeviceInfo port, string address) : this()
+		{
+			this.Port = port;
+			this.Address = address;
+		}
+	}
+
+	protected override string GetPrefix()
+	{
+		return "BT:";
+	}
+
+	private static string[] KnownVendorPrefixes
+	{
+		get
+		{
+			return new string[]
+			{
+				"0012F3",
+				"001162",
+				"00150E",
+				"1CB857",
+				"8CDE52",
+				"3481F4"
+			};
+		}
+	}
+
+	public override List<PortInfo> ListPorts()
+	{
+		List<PortInfo> list = new List<PortInfo>();
+		DeviceAddressTable.DeviceAddressEntry[] entries = DeviceAddressTable.x(BluetoothPortFinder.KnownVendorPrefixes);
+		BluetoothPortFinder.DeviceRecord[] records = this.FindSerialPortDevices(BluetoothPortFinder.KnownVendorPrefixes);
+		for (int i = 0; i < records.Length; i++)
+		{
+			BluetoothPortFinder.DeviceRecord record = records[i];
+			DeviceAddressTable.DeviceAddressEntry entry = this.FindEntry(record, entries);
+			if (!entry.i.Equals(""))
+			{
+				string portName = this.GetPrefix() + record.Port.DeviceId;
+				string macAddress = this.FormatMacAddress(record.Address);
+				string modelName = entry.i;
+				PortInfo item = new PortInfo(portName, macAddress, modelName);
+				list.Add(item);
+			}
+		}
+		return list;
+	}
+
+	public override Dictionary<string, string> GetOptions(PrinterPort port)
+	{
+		return new Dictionary<string, string>();
+	}
+
+	private string FormatMacAddress(string address)
+	{
+		System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(address);
+		stringBuilder.Insert(2, ":");
+		stringBuilder.Insert(5, ":");
+		stringBuilder.Insert(8, ":");
+		stringBuilder.Insert(11, ":");
+		stringBuilder.Insert(14, ":");
+		return stringBuilder.ToString();
+	}
+
+	private BluetoothPortFinder.DeviceRecord[] FindSerialPortDevices(string[] prefixes)
+	{
+		List<BluetoothPortFinder.DeviceRecord> list = new List<BluetoothPortFinder.DeviceRecord>();
+		using (ManagementClass managementClass = new ManagementClass("Win32_PnPEntity"))
+		{
+			foreach (ManagementObject managementObject in managementClass.GetInstances())
+			{
+				if (this.IsComPort(managementObject))
+				{
+					object name = managementObject.GetPropertyValue("Name");
+					if (name != null)
+					{
+						string text = name.ToString();
+						string text2 = this.GetBluetoothAddress(managementObject);
+						if (text2 != null && PortHelper.q(text2, prefixes))
+						{
+							string text3 = this.GetComPortName(managementObject);
+							if (text3 != null)
+							{
+								UsbDeviceInfo deviceInfo = new UsbDeviceInfo(text3, text);
+								list.Add(new BluetoothPortFinder.DeviceRecord(deviceInfo, text2));
+							}
+						}
+					}
+				}
+			}
+		}
+		return list.ToArray();
+	}
+
+	private bool IsComPort(ManagementObject device)
+	{
+		return this.NameContains(device, "COM");
+	}
+
+	private bool NameContains(ManagementObject device, string text)
+	{
+		object name = device.GetPropertyValue("Name");
+		if (name == null)
+		{
+			return false;
+		}
+		return name.ToString().Contains(text);
+	}
+
+	private string GetBluetoothAddress(ManagementObject device)
+	{
+		object deviceId = device.GetPropertyValue("DeviceID");
+		if (deviceId == null)
+		{
+			return null;
+		}
+		string text = deviceId.ToString();
+		if (text.LastIndexOf("_") < 12)
+		{
+			return null;
+		}
+		string text2 = text.Substring(text.LastIndexOf("_") - 12, 12);
+		if (PortHelper.ar(text2, "000000000000"))
+		{
+			return null;
+		}
+		return text2;
+	}
+
+	private string GetComPortName(ManagementObject device)
+	{
+		object name = device.GetPropertyValue("Name");
+		if (name == null)
+		{
+			return null;
+		}
+		string text = name.ToString();
+		string text2 = "COM";
+		int num = text.IndexOf(text2);
+		if (num < 0)
+		{
+			return null;
+		}
+		text = text.Substring(num);
+		int[] array = new int[]
+		{
+			3,
+			2,
+			1
+		};
+		string result = null;
+		for (int i = 0; i < array.Length; i++)
+		{
+			int num2 = array[i];
+			int num3 = text2.Length + num2;
+			if (text.Length >= num3)
+			{
+				result = text.Substring(0, num3);
+				if (PortHelper.i(result))
+				{
+					break;
+				}
+			}
+		}
+		return result;
+	}
+
+	private string ToHexAddress(ulong value)
+	{
+		string text = value.ToString("x");
+		for (int i = text.Length; i < 12; i++)
+		{
+			text = "0" + text;
+		}
+		return text;
+	}
+
+	private DeviceAddressTable.DeviceAddressEntry FindEntry(BluetoothPortFinder.DeviceRecord record, DeviceAddressTable.DeviceAddressEntry[] entries)
+	{
+		DeviceAddressTable.DeviceAddressEntry result = new DeviceAddressTable.DeviceAddressEntry(0uL, "");
+		for (int i = 0; i < entries.Length; i++)
+		{
+			DeviceAddressTable.DeviceAddressEntry entry = entries[i];
+			if (PortHelper.ar(this.ToHexAddress(entry.b), record.Address))
+			{
+				result = entry;
+				break;
+			}
+		}
+		return result;
+	}
+}
