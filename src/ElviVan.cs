@@ -36,7 +36,7 @@ namespace MivaDex.ElviVan
 
         ArrayList IFunction.SearchPrinter(string target)
         {
-            return Port.SearchPrinter(target);
+            return PrinterPort.SearchPrinter(target);
         }
 
     #endregion Interface IFunction

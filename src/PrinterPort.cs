@@ -24,7 +24,7 @@ internal class ParallelPortEnumerator : PortFinderBase {
         int missingCount = 0;
         for (int index = 0; index < 100; index++) {
             string valueName = @"\Device\Parallel" + index.ToString();
-            object value = PortHelper.c(Microsoft.Win32.Registry.LocalMachine, keyPath, valueName);
+            object value = PortHelper.ReadRegistryValue(Microsoft.Win32.Registry.LocalMachine, keyPath, valueName);
             if (value == null) {
                 missingCount++;
                 if (missingCount != 2) {
@@ -40,7 +40,7 @@ internal class ParallelPortEnumerator : PortFinderBase {
     }
 }
 
-internal class PrinterPort : MivaDex.ElviVan.IPort {
+public class PrinterPort : MivaDex.ElviVan.IPort {
     private const int DefaultTimeout = 1000;
     private readonly string portName;
     private readonly string portSettings;
@@ -56,8 +56,8 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
     public static MivaDex.ElviVan.IPort OpenPort(string portName, string portSettings, uint timeout) {
         for (int index = 0; index < openPorts.Count; index++) {
             PrinterPort existing = (PrinterPort)openPorts[index];
-            if (PortHelper.ar(existing.portName, portName)) {
-                if (PortHelper.ar(existing.portSettings, portSettings)) {
+            if (PortHelper.IsMatche(existing.portName, portName)) {
+                if (PortHelper.IsMatche(existing.portSettings, portSettings)) {
                     lock (existing) {
                         existing.refCount++;
                         return existing;
@@ -94,10 +94,10 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
         if (SendQuery(port, response, 1000) != ResponseStatus.Success) {
             throw new MivaDex.ElviVan.PortException("Fail to get destination infromation.");
         }
-        ConfigSettings.MacAddress = response.a(l.b);
-        ConfigSettings.BluetoothAddress = response.a(l.a);
-        ConfigSettings.UsbSerialNumber = response.a(l.c);
-        ConfigSettings.WLanMacAddress = response.a(l.d);
+        ConfigSettings.MacAddress = response.GetValue(DestinationField.MacAddress);
+        ConfigSettings.BluetoothAddress = response.GetValue(DestinationField.BluetoothAddress);
+        ConfigSettings.UsbSerialNumber = response.GetValue(DestinationField.UsbSerialNumber);
+        ConfigSettings.WLanMacAddress = response.GetValue(DestinationField.WLanMacAddress);
         ConfigSettings.Save();
     }
 
@@ -211,19 +211,19 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
 
     private static MivaDex.ElviVan.PortInfo SearchLanByMacAddress(System.Collections.Generic.List<string> macAddresses) {
         PortDiscovery discovery = new PortDiscovery();
-        discovery.a += (object sender, PortFoundArgs args) => {
+        discovery.PortFound += (object sender, PortFoundArgs args) => {
             foreach (string wanted in macAddresses) {
-                if (PortHelper.ar(args.b.MacAddress, wanted)) {
-                    discovery.d();
+                if (PortHelper.IsMatche(args.PortInfo.MacAddress, wanted)) {
+                    discovery.Stop();
                 }
             }
         };
-        discovery.c();
-        discovery.e();
+        discovery.Start();
+        discovery.WaitForCompletion();
         MivaDex.ElviVan.PortInfo found = null;
-        foreach (MivaDex.ElviVan.PortInfo info in discovery.h) {
+        foreach (MivaDex.ElviVan.PortInfo info in discovery.FoundPorts) {
             foreach (string address in macAddresses) {
-                if (PortHelper.ar(info.MacAddress, address)) {
+                if (PortHelper.IsMatche(info.MacAddress, address)) {
                     found = info;
                     break;
                 }
@@ -337,6 +337,21 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
         return ports;
     }
 
+    public static System.Collections.ArrayList SearchPrinter(string target) {
+        System.Collections.Generic.List<MivaDex.ElviVan.PortInfo> ports;
+        if (PortHelper.HasPrefix(target, "USB:")) {
+            ports = ListPortsByInterface(MivaDex.ElviVan.PrinterInterfaceType.USBVendorClass);
+            ports.AddRange(ListPortsByInterface(MivaDex.ElviVan.PrinterInterfaceType.USBPrinterClass));
+        } else if (PortHelper.HasPrefix(target, "TCP:")) {
+            ports = ListPortsByInterface(MivaDex.ElviVan.PrinterInterfaceType.Ethernet);
+        } else if (PortHelper.HasPrefix(target, "BT:")) {
+            ports = ListPortsByInterface(MivaDex.ElviVan.PrinterInterfaceType.Bluetooth);
+        } else {
+            ports = ListAllPorts();
+        }
+        return new System.Collections.ArrayList(ports);
+    }
+
     public static string GetDllVersion() {
         System.Diagnostics.FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
         string major = versionInfo.FileMajorPart.ToString();
@@ -350,7 +365,7 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
             if (port == null) {
                 return ResponseStatus.Timeout2;
             }
-            byte[] command = request.f;
+            byte[] command = request.Command;
             port.WritePort(command, 0U, (uint)command.Length);
             byte[] buffer = new byte[1024];
             System.Collections.Generic.List<byte> received = new System.Collections.Generic.List<byte>();
@@ -362,7 +377,7 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
                 chunk = new byte[readCount];
                 System.Array.Copy(buffer, 0L, chunk, 0L, readCount);
                 received.AddRange(chunk);
-                if (request.d(received.ToArray(), received.Count) == ResponseStatus.Success) {
+                if (request.CheckResponse(received.ToArray(), received.Count) == ResponseStatus.Success) {
                     return ResponseStatus.Success;
                 }
                 if ((uint)(System.Environment.TickCount - (int)start) >= timeoutMilliseconds) {
@@ -382,7 +397,7 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
         DetectCommandSet();
         handle = StarPortInterop.OpenPortChecked(this.portName, this.portSettings, this.timeout);
         refCount = 1;
-        Finder = PortHelper.s(portName);
+        Finder = PortHelper.GetPortFinder(portName);
     }
 
     ~PrinterPort() {
@@ -516,20 +531,20 @@ internal class PrinterPort : MivaDex.ElviVan.IPort {
                 byte[] chunk = new byte[readCount];
                 System.Array.Copy(buffer, 0L, chunk, 0L, readCount);
                 received.AddRange(chunk);
-                response = PortHelper.k(received.ToArray(), header, terminator);
+                response = PortHelper.ExtractResponse(received.ToArray(), header, terminator);
                 if (response != null) {
                     break;
                 }
             }
-            if (PortHelper.m(start, timeoutMilliseconds)) {
+            if (PortHelper.HasTimedOut(start, timeoutMilliseconds)) {
                 throw new MivaDex.ElviVan.PortException("There was no response of the device within the timeout period.");
             }
         }
         if (commandSet == CommandSet.Mini) {
-            response = PortHelper.am(header, response);
+            response = PortHelper.Concat(header, response);
         }
-        info.Add("ModelName", PortHelper.o(response));
-        info.Add("FirmwareVersion", PortHelper.ey(response));
+        info.Add("ModelName", PortHelper.ParseModelName(response));
+        info.Add("FirmwareVersion", PortHelper.ParseFirmwareVersion(response));
         return info;
     }
 

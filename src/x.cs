@@ -153,7 +153,7 @@ internal class UsbPrinterDiscovery : PortFinderBase
 	/// <param name="printerQueue">Printer queue.</param>
 	private bool IsUsbPrinter(System.Printing.PrintQueue printerQueue)
 	{
-		return PortHelper.IsPartialMatch(printerQueue.QueuePort.Name, "USB");
+		return PortHelper.Contains(printerQueue.QueuePort.Name, "USB");
 	}
 
 	/// <summary>

@@ -66,17 +66,17 @@ internal class BluetoothPortFinder : PortFinderBase
 	public override List<PortInfo> ListPorts()
 	{
 		List<PortInfo> list = new List<PortInfo>();
-		DeviceAddressTable.DeviceAddressEntry[] entries = DeviceAddressTable.x(BluetoothPortFinder.KnownVendorPrefixes);
+		DeviceAddressTable.DeviceAddressEntry[] entries = DeviceAddressTable.GetBluetoothDevices(BluetoothPortFinder.KnownVendorPrefixes);
 		BluetoothPortFinder.DeviceRecord[] records = this.FindSerialPortDevices(BluetoothPortFinder.KnownVendorPrefixes);
 		for (int i = 0; i < records.Length; i++)
 		{
 			BluetoothPortFinder.DeviceRecord record = records[i];
 			DeviceAddressTable.DeviceAddressEntry entry = this.FindEntry(record, entries);
-			if (!entry.i.Equals(""))
+			if (!entry.Name.Equals(""))
 			{
 				string portName = this.GetPrefix() + record.Port.DeviceId;
 				string macAddress = this.FormatMacAddress(record.Address);
-				string modelName = entry.i;
+				string modelName = entry.Name;
 				PortInfo item = new PortInfo(portName, macAddress, modelName);
 				list.Add(item);
 			}
@@ -114,7 +114,7 @@ internal class BluetoothPortFinder : PortFinderBase
 					{
 						string text = name.ToString();
 						string text2 = this.GetBluetoothAddress(managementObject);
-						if (text2 != null && PortHelper.q(text2, prefixes))
+						if (text2 != null && PortHelper.HasPrefix(text2, prefixes))
 						{
 							string text3 = this.GetComPortName(managementObject);
 							if (text3 != null)
@@ -158,7 +158,7 @@ internal class BluetoothPortFinder : PortFinderBase
 			return null;
 		}
 		string text2 = text.Substring(text.LastIndexOf("_") - 12, 12);
-		if (PortHelper.ar(text2, "000000000000"))
+		if (PortHelper.IsMatche(text2, "000000000000"))
 		{
 			return null;
 		}
@@ -194,7 +194,7 @@ internal class BluetoothPortFinder : PortFinderBase
 			if (text.Length >= num3)
 			{
 				result = text.Substring(0, num3);
-				if (PortHelper.i(result))
+				if (PortHelper.IsParsableIntPortNumber(result))
 				{
 					break;
 				}
@@ -219,7 +219,7 @@ internal class BluetoothPortFinder : PortFinderBase
 		for (int i = 0; i < entries.Length; i++)
 		{
 			DeviceAddressTable.DeviceAddressEntry entry = entries[i];
-			if (PortHelper.ar(this.ToHexAddress(entry.b), record.Address))
+			if (PortHelper.IsMatche(this.ToHexAddress(entry.Address), record.Address))
 			{
 				result = entry;
 				break;

@@ -5,13 +5,13 @@ internal class PortFinderBase
 {
 	public virtual bool MatchesPrefix(string portName)
 	{
-		return PortHelper.an(portName, this.GetPrefix());
+		return PortHelper.HasPrefix(portName, this.GetPrefix());
 	}
 
 	public string StripPrefix(string portName)
 	{
 		string result = "";
-		if (PortHelper.ap(portName, this.GetPrefix()))
+		if (PortHelper.HasPrefix(portName, this.GetPrefix()))
 		{
 			result = portName.Substring(this.GetPrefix().Length);
 		}

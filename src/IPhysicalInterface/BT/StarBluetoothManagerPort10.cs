@@ -37,7 +37,7 @@ namespace MivaDex.ElviVan
             }
             else
             {
-                mPortManager = new DesktopBluetoothPort(portName, portSettings, timeoutMillis, starDeviceType);
+                mPortManager = new StarBluetoothSettings(portName, portSettings, timeoutMillis, starDeviceType);
             }
         }
 

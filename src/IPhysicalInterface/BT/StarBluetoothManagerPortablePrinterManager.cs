@@ -921,7 +921,7 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
         while (true)
         {
-            if (PortHelper.IsTimeOuted(startTime, TimeoutMillis))
+            if (PortHelper.HasTimedOut(startTime, TimeoutMillis))
             {
                 throw new PortException("Occured the timeout during reading the response data.");
             }
@@ -961,8 +961,6 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
     private byte[] ResponseProcessPortablePrinter(byte[] cmd, byte end)
     {
-        port.WritePort(cmd, 0, (uint)cmd.Length);
-
         return GetResponse(cmd, end);
     }
 
@@ -973,7 +971,7 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
         while (true)
         {
-            if (PortHelper.IsTimeOuted(startTime, TimeoutMillis))
+            if (PortHelper.HasTimedOut(startTime, TimeoutMillis))
             {
                 throw new PortException("Occured the timeout during reading the response data.");
             }

@@ -336,10 +336,10 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       this.port.WritePort(cmd, 0, (uint)cmd.Length);
  
       System.String strBuffer = ReadResponseFor("*AGSM:");
-      if (PortHelper.StartsWith(strBuffer, "*AGSM:2")) {
+      if (PortHelper.HasPrefix(strBuffer, "*AGSM:2")) {
         this.securityType = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity.PINCODE;
       } else {
-        if (PortHelper.StartsWith(strBuffer, "*AGSM:4")) {
+        if (PortHelper.HasPrefix(strBuffer, "*AGSM:4")) {
           this.securityType = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity.SSP;
         }
       }
@@ -490,10 +490,10 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       this.port.WritePort(cmd, 0, (uint)cmd.Length);
       System.String strBuffer = ReadResponseFor("*ADDCP:");
  
-      if (PortHelper.StartsWith(strBuffer, "*ADDCP:0")) {
+      if (PortHelper.HasPrefix(strBuffer, "*ADDCP:0")) {
         autoConnect = true;
       } else {
-        if (PortHelper.StartsWith(strBuffer, "*ADDCP:255"))
+        if (PortHelper.HasPrefix(strBuffer, "*ADDCP:255"))
           autoConnect = false;
       }
       return autoConnect;
@@ -507,10 +507,10 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       this.port.WritePort(cmd, 0, (uint)cmd.Length);
       System.String strBuffer = ReadResponseFor("*ADNRP:");
  
-      if (PortHelper.StartsWith(strBuffer, "*ADNRP:1")) {
+      if (PortHelper.HasPrefix(strBuffer, "*ADNRP:1")) {
         autoConnect = true;
       } else {
-        if (PortHelper.StartsWith(strBuffer, "*ADNRP:0"))
+        if (PortHelper.HasPrefix(strBuffer, "*ADNRP:0"))
           autoConnect = false;
       }
       return autoConnect;

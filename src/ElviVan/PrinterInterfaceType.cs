@@ -1,0 +1,10 @@
+namespace MivaDex.ElviVan {
+    public enum PrinterInterfaceType {
+        USBVendorClass,
+        USBPrinterClass,
+        Ethernet,
+        Bluetooth,
+        Serial,
+        Parallel
+    }
+}
