@@ -152,7 +152,7 @@ internal static class PortHelper
 		return response;
 	}
 
-	public static int IndexOf(byte[] data, byte[] pattern, int start)
+	private static int IndexOf(byte[] data, byte[] pattern, int start)
 	{
 		for (int index = start; index + pattern.Length <= data.Length; index++)
 		{

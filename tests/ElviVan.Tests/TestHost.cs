@@ -11,7 +11,7 @@ namespace ElviVan.Tests
     // in-process virtual printers.
     internal static class TestHost
     {
-        public const string DeviceDataPort = "9200";
+        public const int DeviceDataPort = 9200;
 
         public static void ClearRegistry()
         {
@@ -33,7 +33,7 @@ namespace ElviVan.Tests
             VirtualPrinter.VirtualPrinter printer = new VirtualPrinter.VirtualPrinter();
             if (device)
             {
-                printer.DataPort = int.Parse(DeviceDataPort);
+                printer.DataPort = DeviceDataPort;
             }
             Environment.SetEnvironmentVariable("ELVIVANPORT_DEVICE", "127.0.0.1:" + DeviceDataPort);
             printer.OutputFile = Path.GetTempFileName();
