@@ -8,8 +8,6 @@ using MivaDex.ElviVan;
 
 internal static class PortHelper
 {
-	private const string UsbEnumKeyPath = "SYSTEM\\CurrentControlSet\\Enum\\USB";
-
 	public static bool HasPrefix(string text, string prefix)
 	{
 		return text != null && prefix != null && text.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
@@ -64,25 +62,11 @@ internal static class PortHelper
 	/// </summary>
 	public static string GetRegistryValue(string valueName, string valueData)
 	{
-		lock (RegistryLock)
-		using (RegistryKey usb = Registry.LocalMachine.OpenSubKey(UsbEnumKeyPath))
+		foreach (string instancePath in DeviceAddressTable.GetUsbInstancePaths())
 		{
-			if (usb == null)
+			if (valueData.Equals(ReadRegistryValue(Registry.LocalMachine, instancePath, valueName)))
 			{
-				return "";
-			}
-			foreach (string device in usb.GetSubKeyNames())
-			{
-				using (RegistryKey deviceKey = usb.OpenSubKey(device))
-				{
-					foreach (string instance in deviceKey.GetSubKeyNames())
-					{
-						if (valueData.Equals(ReadRegistryValue(deviceKey, instance, valueName)))
-						{
-							return instance;
-						}
-					}
-				}
+				return instancePath.Substring(instancePath.LastIndexOf('\\') + 1);
 			}
 		}
 		return "";

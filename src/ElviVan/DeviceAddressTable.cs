@@ -86,7 +86,7 @@ internal static class DeviceAddressTable
 		return list.ToArray();
 	}
 
-	private static List<string> GetUsbInstancePaths()
+	public static List<string> GetUsbInstancePaths()
 	{
 		List<string> paths = new List<string>();
 		lock (PortHelper.RegistryLock)
