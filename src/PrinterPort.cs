@@ -117,7 +117,7 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
         if (candidates.Count == 1) {
             MivaDex.ElviVan.IPort candidate = candidates.First().Key;
             string serial = candidates.First().Value;
-            if (openPorts.Count == 1 || preferredSerial.Equals(serial)) {
+            if (openPorts.Count == 1 || preferredSerial?.Equals(serial) == true) {
                 selected = candidate;
             } else {
                 MivaDex.ElviVan.Factory.I.ReleasePort(candidate);

@@ -86,6 +86,15 @@ namespace ElviVan.Tests
         public void FailsWhenNoPrinterIsFound()
         {
             Assert.Equal("Fail to getPort.", Assert.Throws<PortException>(() => PrinterPort.OpenPrinter("", 3000)).Message);
+            SearchTests.SeedPrintQueue("Kitchen", "Star TSP650II Cutter (TSP654II)", "USB002", "5002", "7&2b&0");
+            using (TestHost.StartPrinter(true))
+            {
+                IPort other = Factory.I.GetPort("BT:COM9", "", 3000);
+                Assert.Equal("Fail to getPort.", Assert.Throws<PortException>(() => PrinterPort.OpenPrinter("", 3000)).Message);
+                Factory.I.ReleasePort(Factory.I.GetPort("USBPRN:Kitchen", "other settings", 3000));
+                Assert.Equal(1u, other.WritePort(new byte[] { 0x0a }, 0, 1));
+                Factory.I.ReleasePort(other);
+            }
         }
 
         [Fact]
