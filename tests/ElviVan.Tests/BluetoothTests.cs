@@ -36,12 +36,18 @@ namespace ElviVan.Tests
                 Assert.False(manager.IsOpened);
 
                 StarBluetoothManager second = OpenAndLoad(DeviceType.StarDeviceTypeDesktopPrinter);
+                Assert.Equal(Security.SSP, second.SecurityType);
+                second.SecurityType = Security.DISABLE;
+                second.Apply();
                 second.Close();
                 Assert.Equal("Counter 1", second.BluetoothDeviceName);
                 Assert.Equal("Counter", second.iOSPortName);
                 Assert.True(second.AutoConnect);
-                Assert.Equal(Security.SSP, second.SecurityType);
                 Assert.Equal("\"9876\"", printer.DesktopSettings["AGFP"]);
+
+                StarBluetoothManager third = OpenAndLoad(DeviceType.StarDeviceTypeDesktopPrinter);
+                third.Close();
+                Assert.Equal(Security.DISABLE, third.SecurityType);
             }
         }
 

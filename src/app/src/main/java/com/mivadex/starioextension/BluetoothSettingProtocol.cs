@@ -341,6 +341,10 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       } else {
         if (PortHelper.HasPrefix(strBuffer, "*AGSM:4")) {
           this.securityType = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity.SSP;
+        } else {
+          if (PortHelper.HasPrefix(strBuffer, "*AGSM:1")) {
+            this.securityType = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity.DISABLE;
+          }
         }
       }
     } 
