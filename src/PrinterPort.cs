@@ -562,7 +562,7 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
     }
 
     private bool HasSetting(string name, bool caseSensitive) {
-        string settings = portSettings;
+        string settings = portSettings ?? "";
         if (!caseSensitive) {
             settings = settings.ToUpper();
             name = name.ToUpper();

@@ -534,7 +534,7 @@ internal sealed class StarPortInterop
 
 	private static bool IsLocalLibraryPresent()
 	{
-		return System.IO.File.Exists(PortHelper.GetAssemblyDirectory() + "\\ElviVanPort.dll");
+		return Environment.OSVersion.Platform == PlatformID.Unix || System.IO.File.Exists(PortHelper.GetAssemblyDirectory() + "\\ElviVanPort.dll");
 	}
 
 	private const string LibraryName = "ElviVanPort";

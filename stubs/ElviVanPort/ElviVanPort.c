@@ -1,7 +1,7 @@
 /*
  * Stand-in for ElviVanPort, Star's native port library, which cannot be had here.
- * Only the entry points that StarPortInterop calls on Linux. All state lives in the handle, since the
- * library is loaded under three names (libElviVanPort.so, libElviVanPort_x64.so, libElviVanPort_x86.so).
+ * Only the entry points that StarPortInterop calls on Linux, where it loads libElviVanPort.so. All state
+ * lives in the handle.
  *
  * "TCP:<host>" connects to <host>:9100 for data and <host>:9101 for status. Every other port name goes
  * to the device named by the setting ELVIVANPORT_DEVICE=host:port (status on port+1); with no setting

@@ -26,6 +26,8 @@ namespace ElviVan.Tests
                 Assert.Equal("Star Micronics", manager.BluetoothDeviceName);
                 Assert.Equal(Security.PINCODE, manager.SecurityType);
                 Assert.False(manager.AutoConnect);
+                Assert.Equal(Capability.NOSUPPORT, manager.DiscoveryPermissionCapability);
+                Assert.Equal(Capability.NOSUPPORT, manager.BluetoothDiagnosticModeCapability);
                 manager.BluetoothDeviceName = "Counter 1";
                 manager.iOSPortName = "Counter";
                 manager.PinCode = "9876";

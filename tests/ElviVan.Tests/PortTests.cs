@@ -121,6 +121,9 @@ namespace ElviVan.Tests
                 Factory.I.ReleasePort(port);
                 byte[] text = Encoding.ASCII.GetBytes("x");
                 Assert.Equal("This port has been closed.", Assert.Throws<PortException>(() => port.WritePort(text, 0, 1)).Message);
+                IPort withoutSettings = Factory.I.GetPort("TCP:127.0.0.1", null, 3000);
+                Factory.I.ReleasePort(withoutSettings);
+                Assert.Equal("This port has been closed.", Assert.Throws<PortException>(() => withoutSettings.WritePort(text, 0, 1)).Message);
             }
         }
 

@@ -46,8 +46,8 @@ internal class StarBluetoothSettings : BluetoothPortBase {
         this.SecurityTypeCapability = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSettingCapability.SUPPORT;
         this.AutoConnectCapability = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSettingCapability.SUPPORT;
         this.PairingPermissionCapability = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSettingCapability.SUPPORT;
-        this.DiscoveryPermissionCapability = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSettingCapability.SUPPORT;
-        this.BluetoothDiagnosticModeCapability = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSettingCapability.SUPPORT;
+        this.DiscoveryPermissionCapability = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSettingCapability.NOSUPPORT;
+        this.BluetoothDiagnosticModeCapability = MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSettingCapability.NOSUPPORT;
     }
 
     public void Open() {
