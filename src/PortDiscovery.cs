@@ -39,6 +39,7 @@ internal class PortDiscovery
 
 	public void Start()
 	{
+		stopped = false;
 		worker = new Thread(() =>
 		{
 			foreach (PortInfo info in new TcpPortDiscovery().ListPorts())

@@ -73,13 +73,14 @@ internal class TcpPortDiscovery : PortFinderBase
 	private TcpDeviceInfo[] GetDeviceInfos(IPAddress ipAddress, int timeout)
 	{
 		List<TcpDeviceInfo> deviceInformations = new List<TcpDeviceInfo>();
+		Socket socket = null;
 
 		try
 		{
 			IPEndPoint localEndPoint = new IPEndPoint(ipAddress, 0);
 			IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Broadcast, PortNumberEOL);
 
-			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 			socket.ReceiveTimeout = timeout;
 			socket.Bind(localEndPoint);
@@ -104,11 +105,13 @@ internal class TcpPortDiscovery : PortFinderBase
 					break;
 				}
 			} while (socket.ReceiveTimeout != 0);
-
-			socket.Close();
 		}
 		catch (Exception)
 		{
+		}
+		finally
+		{
+			socket?.Close();
 		}
 
 		return deviceInformations.ToArray();
@@ -123,12 +126,13 @@ internal class TcpPortDiscovery : PortFinderBase
 	private TcpDeviceInfo QueryDevice(IPAddress address, int timeout)
 	{
 		TcpDeviceInfo deviceInformation = new TcpDeviceInfo();
+		Socket socket = null;
 
 		try
 		{
 			IPEndPoint ipEndPoint = new IPEndPoint(address, PortNumberEOL);
 
-			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			socket.ReceiveTimeout = timeout;
 
 			socket.SendTo(SearchMsg, ipEndPoint);
@@ -152,11 +156,13 @@ internal class TcpPortDiscovery : PortFinderBase
 					break;
 				}
 			} while (socket.ReceiveTimeout != 0);
-
-			socket.Close();
 		}
 		catch
 		{
+		}
+		finally
+		{
+			socket?.Close();
 		}
 
 		return deviceInformation;

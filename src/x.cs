@@ -69,9 +69,9 @@ internal class UsbPrinterDiscovery : PortFinderBase
 	public override List<PortInfo> ListPorts()
 	{
 		List<PortInfo> ret = new List<PortInfo>();
-		System.Printing.PrintServer printServer = new System.Printing.PrintServer();
-
-		foreach (var printQueue in printServer.GetPrintQueues())
+		using (System.Printing.PrintServer printServer = new System.Printing.PrintServer())
+		using (System.Printing.PrintQueueCollection printQueues = printServer.GetPrintQueues())
+		foreach (var printQueue in printQueues)
 		{
 			if (IsTargetPrinter(printQueue) && IsUsbPrinter(printQueue))
 			{
@@ -116,9 +116,9 @@ internal class UsbPrinterDiscovery : PortFinderBase
 
 		string matchedPrinterName = "";
 
-		System.Printing.PrintServer printServer = new System.Printing.PrintServer();
-
-		foreach (var printQueue in printServer.GetPrintQueues())
+		using (System.Printing.PrintServer printServer = new System.Printing.PrintServer())
+		using (System.Printing.PrintQueueCollection printQueues = printServer.GetPrintQueues())
+		foreach (var printQueue in printQueues)
 		{
 			string printQueueFullName = printQueue.FullName.ToString();
 			if (PortHelper.IsMatche(matchedAddress, printQueueFullName))

@@ -105,7 +105,9 @@ internal class BluetoothPortFinder : PortFinderBase
 		List<BluetoothPortFinder.DeviceRecord> list = new List<BluetoothPortFinder.DeviceRecord>();
 		using (ManagementClass managementClass = new ManagementClass("Win32_PnPEntity"))
 		{
-			foreach (ManagementObject managementObject in managementClass.GetInstances())
+			using (ManagementObjectCollection instances = managementClass.GetInstances())
+			foreach (ManagementObject managementObject in instances)
+			using (managementObject)
 			{
 				if (this.IsComPort(managementObject))
 				{

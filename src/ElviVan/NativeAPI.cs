@@ -166,8 +166,9 @@ namespace MivaDex.ElviVan
 				throw new ArgumentOutOfRangeException("offset + size", readBuffer.Length, "The specified offset + size exceeds the array size.");
 			}
 
-			fixed (byte* cReadBuffer = &readBuffer[offset])
+			fixed (byte* readStart = readBuffer)
 			{
+				byte* cReadBuffer = readStart + offset;
 				uint sizeCommunicated = 0;
 
 				// return value (false: failure, true: success)
@@ -187,8 +188,9 @@ namespace MivaDex.ElviVan
 				throw new ArgumentOutOfRangeException("offset + size", writeBuffer.Length, "The specified offset + size exceeds the array size.");
 			}
 
-			fixed (byte* cWriteBuffer = &writeBuffer[offset])
+			fixed (byte* writeStart = writeBuffer)
 			{
+				byte* cWriteBuffer = writeStart + offset;
 				uint sizeCommunicated = 0;
 
 				// return value (false: failure, true: success)

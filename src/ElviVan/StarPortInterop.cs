@@ -249,8 +249,9 @@ internal sealed class StarPortInterop
 		{
 			throw new ArgumentOutOfRangeException("offset + size", buffer.Length, "The specified offset + size exceeds the array size.");
 		}
-		fixed (byte* ptr = &buffer[(int)offset])
+		fixed (byte* start = buffer)
 		{
+			byte* ptr = start + offset;
 			uint bufferLength = 0u;
 			if (InvokeReadPort(handle, ptr, size, out bufferLength) == 0)
 			{
@@ -284,8 +285,9 @@ internal sealed class StarPortInterop
 		{
 			throw new ArgumentOutOfRangeException("offset + size", buffer.Length, "The specified offset + size exceeds the array size.");
 		}
-		fixed (byte* ptr = &buffer[(int)offset])
+		fixed (byte* start = buffer)
 		{
+			byte* ptr = start + offset;
 			uint bufferLength = 0u;
 			if (InvokeWritePort(handle, ptr, size, out bufferLength) == 0)
 			{

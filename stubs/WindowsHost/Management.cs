@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace System.Management
 {
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -22,9 +22,13 @@ namespace System.Management
             object value;
             return properties.TryGetValue(propertyName, out value) ? value : null;
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> items;
 
@@ -36,6 +40,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return items.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 

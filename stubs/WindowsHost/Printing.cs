@@ -42,7 +42,7 @@ namespace System.Printing
         public PrintPort QueuePort { get; private set; }
     }
 
-    public class PrintQueueCollection : IEnumerable<PrintQueue>
+    public class PrintQueueCollection : IEnumerable<PrintQueue>, IDisposable
     {
         private readonly List<PrintQueue> queues;
 
@@ -60,9 +60,13 @@ namespace System.Printing
         {
             return queues.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class PrintServer
+    public class PrintServer : IDisposable
     {
         private const string PrintersKeyPath = "SYSTEM\\CurrentControlSet\\Control\\Print\\Printers";
 
@@ -83,6 +87,10 @@ namespace System.Printing
                 }
             }
             return new PrintQueueCollection(queues);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -952,7 +952,7 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
                     }
                 }
 
-                return null;
+                throw new PortException("Read unexpected response data.");
             }
 
             Thread.Sleep(100);
