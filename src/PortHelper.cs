@@ -25,7 +25,7 @@ internal static class PortHelper
 		return false;
 	}
 
-	public static bool IsMatche(string a, string b)
+	public static bool IsMatch(string a, string b)
 	{
 		return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 	}
@@ -60,7 +60,7 @@ internal static class PortHelper
 	/// Gets the USB serial number: the name of the instance key under Enum\USB\&lt;device&gt;\&lt;instance&gt;
 	/// whose value <paramref name="valueName"/> equals <paramref name="valueData"/>; "" when none.
 	/// </summary>
-	public static string GetRegistryValue(string valueName, string valueData)
+	public static string FindUsbSerialNumber(string valueName, string valueData)
 	{
 		foreach (string instancePath in DeviceAddressTable.GetUsbInstancePaths())
 		{
@@ -95,12 +95,12 @@ internal static class PortHelper
 		return (DateTime.Now - start).TotalMilliseconds >= timeoutMillis;
 	}
 
-	public static bool GetTimeSpan(DateTime start, int seconds)
+	public static bool HasTimedOutSeconds(DateTime start, int seconds)
 	{
 		return HasTimedOut(start, seconds * 1000L);
 	}
 
-	public static int GetTimeSpanSeconds(int seconds, DateTime start)
+	public static int GetRemainingMillis(int seconds, DateTime start)
 	{
 		return Math.Max(0, seconds * 1000 - (int)(DateTime.Now - start).TotalMilliseconds);
 	}

@@ -56,8 +56,8 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
     public static MivaDex.ElviVan.IPort OpenPort(string portName, string portSettings, uint timeout) {
         for (int index = 0; index < openPorts.Count; index++) {
             PrinterPort existing = (PrinterPort)openPorts[index];
-            if (PortHelper.IsMatche(existing.portName, portName)) {
-                if (PortHelper.IsMatche(existing.portSettings, portSettings)) {
+            if (PortHelper.IsMatch(existing.portName, portName)) {
+                if (PortHelper.IsMatch(existing.portSettings, portSettings)) {
                     lock (existing) {
                         existing.refCount++;
                         return existing;
@@ -213,7 +213,7 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
         PortDiscovery discovery = new PortDiscovery();
         discovery.PortFound += (object sender, PortFoundArgs args) => {
             foreach (string wanted in macAddresses) {
-                if (PortHelper.IsMatche(args.PortInfo.MacAddress, wanted)) {
+                if (PortHelper.IsMatch(args.PortInfo.MacAddress, wanted)) {
                     discovery.Stop();
                 }
             }
@@ -223,7 +223,7 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
         MivaDex.ElviVan.PortInfo found = null;
         foreach (MivaDex.ElviVan.PortInfo info in discovery.FoundPorts) {
             foreach (string address in macAddresses) {
-                if (PortHelper.IsMatche(info.MacAddress, address)) {
+                if (PortHelper.IsMatch(info.MacAddress, address)) {
                     found = info;
                     break;
                 }

@@ -227,7 +227,7 @@ internal class TcpPortDiscovery : PortFinderBase
 			catch (Exception)
 			{
 			}
-			if (ret || PortHelper.GetTimeSpan(startDT, timeoutSeconds))
+			if (ret || PortHelper.HasTimedOutSeconds(startDT, timeoutSeconds))
 			{
 				break;
 			}
@@ -249,7 +249,7 @@ internal class TcpPortDiscovery : PortFinderBase
 		DateTime startDT = DateTime.Now;
 		while (true)
 		{
-			var timeSpan = PortHelper.GetTimeSpanSeconds(timeoutSeconds, startDT);
+			var timeSpan = PortHelper.GetRemainingMillis(timeoutSeconds, startDT);
 			if (timeSpan == 0)
 			{
 				break;
@@ -277,7 +277,7 @@ internal class TcpPortDiscovery : PortFinderBase
 			}
 
 			// Exit while-loop once data as expected is received or time expired
-			if ((isBreak == true) || PortHelper.GetTimeSpan(startDT, timeoutSeconds))
+			if ((isBreak == true) || PortHelper.HasTimedOutSeconds(startDT, timeoutSeconds))
 			{
 				break;
 			}

@@ -121,7 +121,7 @@ internal class UsbPrinterDiscovery : PortFinderBase
 		foreach (var printQueue in printQueues)
 		{
 			string printQueueFullName = printQueue.FullName.ToString();
-			if (PortHelper.IsMatche(matchedAddress, printQueueFullName))
+			if (PortHelper.IsMatch(matchedAddress, printQueueFullName))
 			{
 				matchedPrinterName = printQueue.QueueDriver.Name;
 				break;
@@ -164,17 +164,17 @@ internal class UsbPrinterDiscovery : PortFinderBase
 	private string GetDeviceUsbVendorId(System.Printing.PrintQueue printerQueue)
 	{
 		string deviceId = GetDeviceId(printerQueue);
-		if (PortHelper.IsMatche(deviceId, ""))
+		if (PortHelper.IsMatch(deviceId, ""))
 		{
 			return "";
 		}
 
 		string valueIdPrefix = this.GetVndIdPrefix(deviceId);
-		if (PortHelper.IsMatche(valueIdPrefix, ""))
+		if (PortHelper.IsMatch(valueIdPrefix, ""))
 		{
 			return "";
 		}
-		return PortHelper.GetRegistryValue("ParentIdPrefix", valueIdPrefix);
+		return PortHelper.FindUsbSerialNumber("ParentIdPrefix", valueIdPrefix);
 	}
 
 	/// <summary>

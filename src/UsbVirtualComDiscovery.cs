@@ -72,18 +72,18 @@ internal class UsbVirtualComDiscovery : PortFinderBase
 	private string GetDeviceUsbVendorId(UsbDeviceInfo device)
 	{
 		string friendryName1 = $"{device.Description} ({device.DeviceId})";
-		string ret = PortHelper.GetRegistryValue("FriendlyName", friendryName1);
+		string ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendryName1);
 
-		if (PortHelper.IsMatche(ret, ""))
+		if (PortHelper.IsMatch(ret, ""))
 		{
 			string friendryName2 = $"{device.Description}({device.DeviceId})";
-			ret = PortHelper.GetRegistryValue("FriendlyName", friendryName2);
+			ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendryName2);
 		}
 
-		if (PortHelper.IsMatche(ret, ""))
+		if (PortHelper.IsMatch(ret, ""))
 		{
 			string friendryName3 = $"{device.Description} ({device.DeviceId}) ";
-			ret = PortHelper.GetRegistryValue("FriendlyName", friendryName3);
+			ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendryName3);
 		}
 		return ret;
 	}
@@ -94,7 +94,7 @@ internal class UsbVirtualComDiscovery : PortFinderBase
 		string matchedPortNameOrIDOrSerial = StripPrefix(portName);
 
 		string ret = "";
-		if (PortHelper.IsMatche(matchedPortNameOrIDOrSerial, ""))
+		if (PortHelper.IsMatch(matchedPortNameOrIDOrSerial, ""))
 		{
 			ret = GetDeviceModelNameOfMinPortIndex();
 		}
@@ -137,7 +137,7 @@ internal class UsbVirtualComDiscovery : PortFinderBase
 		{
 			string portNameTmp = StripPrefix(portInfo.PortName);
 
-			if (PortHelper.IsMatche(portNameToBeFind, portNameTmp))
+			if (PortHelper.IsMatch(portNameToBeFind, portNameTmp))
 			{
 				return portInfo.ModelName;
 			}
@@ -152,7 +152,7 @@ internal class UsbVirtualComDiscovery : PortFinderBase
 
 		foreach (var portInfo in deviceList)
 		{
-			if (PortHelper.IsMatche(matchedSerialNumber, portInfo.USBSerialNumber))
+			if (PortHelper.IsMatch(matchedSerialNumber, portInfo.USBSerialNumber))
 			{
 				return portInfo.ModelName;
 			}
@@ -169,7 +169,7 @@ internal class UsbVirtualComDiscovery : PortFinderBase
 		{
 			string portNumTmp = StripPrefix(portInfo.PortName);
 
-			if (PortHelper.IsMatche(matchedPortNumber, portNumTmp))
+			if (PortHelper.IsMatch(matchedPortNumber, portNumTmp))
 			{
 				return portInfo.ModelName;
 			}

@@ -160,7 +160,7 @@ internal class BluetoothPortFinder : PortFinderBase
 			return null;
 		}
 		string text2 = text.Substring(text.LastIndexOf("_") - 12, 12);
-		if (PortHelper.IsMatche(text2, "000000000000"))
+		if (PortHelper.IsMatch(text2, "000000000000"))
 		{
 			return null;
 		}
@@ -221,7 +221,7 @@ internal class BluetoothPortFinder : PortFinderBase
 		for (int i = 0; i < entries.Length; i++)
 		{
 			DeviceAddressTable.DeviceAddressEntry entry = entries[i];
-			if (PortHelper.IsMatche(this.ToHexAddress(entry.Address), record.Address))
+			if (PortHelper.IsMatch(this.ToHexAddress(entry.Address), record.Address))
 			{
 				result = entry;
 				break;

@@ -48,7 +48,7 @@ internal static class DeviceAddressTable
 		foreach (string instancePath in DeviceAddressTable.GetUsbInstancePaths())
 		{
 			object portName = PortHelper.ReadRegistryValue(Registry.LocalMachine, instancePath + "\\Device Parameters", "PortName");
-			if (portName != null && PortHelper.IsMatche(portName.ToString(), device.DeviceId))
+			if (portName != null && PortHelper.IsMatch(portName.ToString(), device.DeviceId))
 			{
 				object location = PortHelper.ReadRegistryValue(Registry.LocalMachine, instancePath, "LocationInformation");
 				return location == null ? "" : location.ToString();
