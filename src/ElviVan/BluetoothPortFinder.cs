@@ -114,15 +114,15 @@ internal class BluetoothPortFinder : PortFinderBase
 					object name = managementObject.GetPropertyValue("Name");
 					if (name != null)
 					{
-						string text = name.ToString();
-						string text2 = this.GetBluetoothAddress(managementObject);
-						if (text2 != null && PortHelper.HasPrefix(text2, prefixes))
+						string deviceName = name.ToString();
+						string bluetoothAddress = this.GetBluetoothAddress(managementObject);
+						if (bluetoothAddress != null && PortHelper.HasPrefix(bluetoothAddress, prefixes))
 						{
-							string text3 = this.GetComPortName(managementObject);
-							if (text3 != null)
+							string comPortName = this.GetComPortName(managementObject);
+							if (comPortName != null)
 							{
-								UsbDeviceInfo deviceInfo = new UsbDeviceInfo(text3, text);
-								list.Add(new BluetoothPortFinder.DeviceRecord(deviceInfo, text2));
+								UsbDeviceInfo deviceInfo = new UsbDeviceInfo(comPortName, deviceName);
+								list.Add(new BluetoothPortFinder.DeviceRecord(deviceInfo, bluetoothAddress));
 							}
 						}
 					}
@@ -154,17 +154,17 @@ internal class BluetoothPortFinder : PortFinderBase
 		{
 			return null;
 		}
-		string text = deviceId.ToString();
-		if (text.LastIndexOf("_") < 12)
+		string deviceIdText = deviceId.ToString();
+		if (deviceIdText.LastIndexOf("_") < 12)
 		{
 			return null;
 		}
-		string text2 = text.Substring(text.LastIndexOf("_") - 12, 12);
-		if (PortHelper.IsMatch(text2, "000000000000"))
+		string address = deviceIdText.Substring(deviceIdText.LastIndexOf("_") - 12, 12);
+		if (PortHelper.IsMatch(address, "000000000000"))
 		{
 			return null;
 		}
-		return text2;
+		return address;
 	}
 
 	private string GetComPortName(ManagementObject device)
@@ -174,28 +174,28 @@ internal class BluetoothPortFinder : PortFinderBase
 		{
 			return null;
 		}
-		string text = name.ToString();
-		string text2 = "COM";
-		int num = text.IndexOf(text2);
-		if (num < 0)
+		string portName = name.ToString();
+		string prefix = "COM";
+		int prefixIndex = portName.IndexOf(prefix);
+		if (prefixIndex < 0)
 		{
 			return null;
 		}
-		text = text.Substring(num);
-		int[] array = new int[]
+		portName = portName.Substring(prefixIndex);
+		int[] digitCounts = new int[]
 		{
 			3,
 			2,
 			1
 		};
 		string result = null;
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < digitCounts.Length; i++)
 		{
-			int num2 = array[i];
-			int num3 = text2.Length + num2;
-			if (text.Length >= num3)
+			int digitCount = digitCounts[i];
+			int length = prefix.Length + digitCount;
+			if (portName.Length >= length)
 			{
-				result = text.Substring(0, num3);
+				result = portName.Substring(0, length);
 				if (PortHelper.IsParsableIntPortNumber(result))
 				{
 					break;
