@@ -7,115 +7,115 @@ internal sealed class StarPortInterop
 	{
 	}
 
-	[DllImport("ElviVanPort", CharSet = CharSet.Ansi, EntryPoint = "OpenPort", SetLastError = true)]
+	[DllImport(LibraryName, CharSet = CharSet.Ansi, EntryPoint = "OpenPort", SetLastError = true)]
 	private static extern IntPtr NativeOpenPort(string portName, string portSettings, uint timeout);
 
-	[DllImport("ElviVanPort", CharSet = CharSet.Unicode, EntryPoint = "OpenPortWithResultCode", SetLastError = true)]
+	[DllImport(LibraryName, CharSet = CharSet.Unicode, EntryPoint = "OpenPortWithResultCode", SetLastError = true)]
 	private static extern IntPtr NativeOpenPortWithResultCode(string portName, string portSettings, uint timeout, ref int resultCode);
 
-	[DllImport("ElviVanPort_x86", CharSet = CharSet.Unicode, EntryPoint = "OpenPortWithResultCode", SetLastError = true)]
+	[DllImport(LibraryNameX86, CharSet = CharSet.Unicode, EntryPoint = "OpenPortWithResultCode", SetLastError = true)]
 	private static extern IntPtr NativeOpenPortWithResultCodeX86(string portName, string portSettings, uint timeout, ref int resultCode);
 
-	[DllImport("ElviVanPort_x64", CharSet = CharSet.Unicode, EntryPoint = "OpenPortWithResultCode", SetLastError = true)]
+	[DllImport(LibraryNameX64, CharSet = CharSet.Unicode, EntryPoint = "OpenPortWithResultCode", SetLastError = true)]
 	private static extern IntPtr NativeOpenPortWithResultCodeX64(string portName, string portSettings, uint timeout, ref int resultCode);
 
-	[DllImport("ElviVanPort", EntryPoint = "ClosePort")]
+	[DllImport(LibraryName, EntryPoint = "ClosePort")]
 	private static extern int NativeClosePort(IntPtr handle);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "ClosePort")]
+	[DllImport(LibraryNameX86, EntryPoint = "ClosePort")]
 	private static extern int NativeClosePortX86(IntPtr handle);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "ClosePort")]
+	[DllImport(LibraryNameX64, EntryPoint = "ClosePort")]
 	private static extern int NativeClosePortX64(IntPtr handle);
 
-	[DllImport("ElviVanPort", EntryPoint = "ReadPort")]
+	[DllImport(LibraryName, EntryPoint = "ReadPort")]
 	private static extern unsafe int NativeReadPort(IntPtr handle, byte* buffer, uint size, out uint bytesRead);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "ReadPort")]
+	[DllImport(LibraryNameX86, EntryPoint = "ReadPort")]
 	private static extern unsafe int NativeReadPortX86(IntPtr handle, byte* buffer, uint size, out uint bytesRead);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "ReadPort")]
+	[DllImport(LibraryNameX64, EntryPoint = "ReadPort")]
 	private static extern unsafe int NativeReadPortX64(IntPtr handle, byte* buffer, uint size, out uint bytesRead);
 
-	[DllImport("ElviVanPort", EntryPoint = "WritePort")]
+	[DllImport(LibraryName, EntryPoint = "WritePort")]
 	private static extern unsafe int NativeWritePort(IntPtr handle, byte* buffer, uint size, out uint bytesWritten);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "WritePort")]
+	[DllImport(LibraryNameX86, EntryPoint = "WritePort")]
 	private static extern unsafe int NativeWritePortX86(IntPtr handle, byte* buffer, uint size, out uint bytesWritten);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "WritePort")]
+	[DllImport(LibraryNameX64, EntryPoint = "WritePort")]
 	private static extern unsafe int NativeWritePortX64(IntPtr handle, byte* buffer, uint size, out uint bytesWritten);
 
-	[DllImport("ElviVanPort", EntryPoint = "GetParsedStatusEx")]
+	[DllImport(LibraryName, EntryPoint = "GetParsedStatusEx")]
 	private static extern int NativeGetParsedStatus(IntPtr handle, ref PrinterStatusBuffer status, uint level);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "GetParsedStatusEx")]
+	[DllImport(LibraryNameX86, EntryPoint = "GetParsedStatusEx")]
 	private static extern int NativeGetParsedStatusX86(IntPtr handle, ref PrinterStatusBuffer status, uint level);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "GetParsedStatusEx")]
+	[DllImport(LibraryNameX64, EntryPoint = "GetParsedStatusEx")]
 	private static extern int NativeGetParsedStatusX64(IntPtr handle, ref PrinterStatusBuffer status, uint level);
 
-	[DllImport("ElviVanPort", EntryPoint = "GetOnlineStatus")]
+	[DllImport(LibraryName, EntryPoint = "GetOnlineStatus")]
 	private static extern int NativeGetOnlineStatus(IntPtr handle, out uint online);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "GetOnlineStatus")]
+	[DllImport(LibraryNameX86, EntryPoint = "GetOnlineStatus")]
 	private static extern int NativeGetOnlineStatusX86(IntPtr handle, out uint online);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "GetOnlineStatus")]
+	[DllImport(LibraryNameX64, EntryPoint = "GetOnlineStatus")]
 	private static extern int NativeGetOnlineStatusX64(IntPtr handle, out uint online);
 
-	[DllImport("ElviVanPort", EntryPoint = "BeginCheckedBlockExWithResultCode")]
+	[DllImport(LibraryName, EntryPoint = "BeginCheckedBlockExWithResultCode")]
 	private static extern int NativeBeginCheckedBlock(IntPtr handle, ref PrinterStatusBuffer status, uint level, ref int resultCode);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "BeginCheckedBlockExWithResultCode")]
+	[DllImport(LibraryNameX86, EntryPoint = "BeginCheckedBlockExWithResultCode")]
 	private static extern int NativeBeginCheckedBlockX86(IntPtr handle, ref PrinterStatusBuffer status, uint level, ref int resultCode);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "BeginCheckedBlockExWithResultCode")]
+	[DllImport(LibraryNameX64, EntryPoint = "BeginCheckedBlockExWithResultCode")]
 	private static extern int NativeBeginCheckedBlockX64(IntPtr handle, ref PrinterStatusBuffer status, uint level, ref int resultCode);
 
-	[DllImport("ElviVanPort", EntryPoint = "BeginCheckedBlockExWithTimeoutMillis")]
+	[DllImport(LibraryName, EntryPoint = "BeginCheckedBlockExWithTimeoutMillis")]
 	private static extern int NativeBeginCheckedBlockWithTimeout(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "BeginCheckedBlockExWithTimeoutMillis")]
+	[DllImport(LibraryNameX86, EntryPoint = "BeginCheckedBlockExWithTimeoutMillis")]
 	private static extern int NativeBeginCheckedBlockWithTimeoutX86(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "BeginCheckedBlockExWithTimeoutMillis")]
+	[DllImport(LibraryNameX64, EntryPoint = "BeginCheckedBlockExWithTimeoutMillis")]
 	private static extern int NativeBeginCheckedBlockWithTimeoutX64(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis);
 
-	[DllImport("ElviVanPort", EntryPoint = "EndCheckedBlockEx")]
+	[DllImport(LibraryName, EntryPoint = "EndCheckedBlockEx")]
 	private static extern int NativeEndCheckedBlock(IntPtr handle, ref PrinterStatusBuffer status, uint level);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "EndCheckedBlockEx")]
+	[DllImport(LibraryNameX86, EntryPoint = "EndCheckedBlockEx")]
 	private static extern int NativeEndCheckedBlockX86(IntPtr handle, ref PrinterStatusBuffer status, uint level);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "EndCheckedBlockEx")]
+	[DllImport(LibraryNameX64, EntryPoint = "EndCheckedBlockEx")]
 	private static extern int NativeEndCheckedBlockX64(IntPtr handle, ref PrinterStatusBuffer status, uint level);
 
-	[DllImport("ElviVanPort", EntryPoint = "EndCheckedBlockExWithTimeoutMillis")]
+	[DllImport(LibraryName, EntryPoint = "EndCheckedBlockExWithTimeoutMillis")]
 	private static extern int NativeEndCheckedBlockWithTimeout(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "EndCheckedBlockExWithTimeoutMillis")]
+	[DllImport(LibraryNameX86, EntryPoint = "EndCheckedBlockExWithTimeoutMillis")]
 	private static extern int NativeEndCheckedBlockWithTimeoutX86(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "EndCheckedBlockExWithTimeoutMillis")]
+	[DllImport(LibraryNameX64, EntryPoint = "EndCheckedBlockExWithTimeoutMillis")]
 	private static extern int NativeEndCheckedBlockWithTimeoutX64(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis);
 
-	[DllImport("ElviVanPort", EntryPoint = "ResetDevice")]
+	[DllImport(LibraryName, EntryPoint = "ResetDevice")]
 	private static extern int NativeResetDevice(IntPtr handle);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "ResetDevice")]
+	[DllImport(LibraryNameX86, EntryPoint = "ResetDevice")]
 	private static extern int NativeResetDeviceX86(IntPtr handle);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "ResetDevice")]
+	[DllImport(LibraryNameX64, EntryPoint = "ResetDevice")]
 	private static extern int NativeResetDeviceX64(IntPtr handle);
 
-	[DllImport("ElviVanPort", EntryPoint = "SetHoldPrintTimeoutMillis")]
+	[DllImport(LibraryName, EntryPoint = "SetHoldPrintTimeoutMillis")]
 	private static extern void NativeSetHoldPrintTimeout(IntPtr handle, int timeoutMillis);
 
-	[DllImport("ElviVanPort_x86", EntryPoint = "SetHoldPrintTimeoutMillis")]
+	[DllImport(LibraryNameX86, EntryPoint = "SetHoldPrintTimeoutMillis")]
 	private static extern void NativeSetHoldPrintTimeoutX86(IntPtr handle, int timeoutMillis);
 
-	[DllImport("ElviVanPort_x64", EntryPoint = "SetHoldPrintTimeoutMillis")]
+	[DllImport(LibraryNameX64, EntryPoint = "SetHoldPrintTimeoutMillis")]
 	private static extern void NativeSetHoldPrintTimeoutX64(IntPtr handle, int timeoutMillis);
 
 	private static MivaDex.ElviVan.StarPrinterStatus ToPrinterStatus(PrinterStatusBuffer status)
@@ -317,12 +317,12 @@ internal sealed class StarPortInterop
 
 	public static MivaDex.ElviVan.StarPrinterStatus GetPrinterStatus(IntPtr handle)
 	{
-		PrinterStatusBuffer spr = default(PrinterStatusBuffer);
-		if (InvokeGetParsedStatus(handle, ref spr, 2u) == 0)
+		PrinterStatusBuffer status = default(PrinterStatusBuffer);
+		if (InvokeGetParsedStatus(handle, ref status, 2u) == 0)
 		{
 			throw new MivaDex.ElviVan.PortException("Native GetParsedStatusEx operation failed.");
 		}
-		return ToPrinterStatus(spr);
+		return ToPrinterStatus(status);
 	}
 
 	private static int InvokeGetParsedStatus(IntPtr handle, ref PrinterStatusBuffer status, uint level)
@@ -345,12 +345,12 @@ internal sealed class StarPortInterop
 
 	public static bool IsOnline(IntPtr handle)
 	{
-		uint i;
-		if (InvokeGetOnlineStatus(handle, out i) == 0)
+		uint online;
+		if (InvokeGetOnlineStatus(handle, out online) == 0)
 		{
 			throw new MivaDex.ElviVan.PortException("Native GetOnlineStatus operation failed.");
 		}
-		return i != 0u;
+		return online != 0u;
 	}
 
 	private static int InvokeGetOnlineStatus(IntPtr handle, out uint online)
@@ -373,16 +373,16 @@ internal sealed class StarPortInterop
 
 	public static MivaDex.ElviVan.StarPrinterStatus BeginCheckedBlockStatus(IntPtr handle)
 	{
-		PrinterStatusBuffer spr = default(PrinterStatusBuffer);
+		PrinterStatusBuffer status = default(PrinterStatusBuffer);
 		int timeoutOrResultCode = MivaDex.ElviVan.StarResultCode.ErrorFailed;
-		if (InvokeBeginCheckedBlock(handle, ref spr, 2u, ref timeoutOrResultCode) == 0)
+		if (InvokeBeginCheckedBlock(handle, ref status, 2u, ref timeoutOrResultCode) == 0)
 		{
 			throw new MivaDex.ElviVan.PortException("Native BeginCheckedBlock operation failed.")
 			{
 				ErrorCode = timeoutOrResultCode
 			};
 		}
-		return ToPrinterStatus(spr);
+		return ToPrinterStatus(status);
 	}
 
 	private static int InvokeBeginCheckedBlock(IntPtr handle, ref PrinterStatusBuffer status, uint level, ref int resultCode)
@@ -405,12 +405,12 @@ internal sealed class StarPortInterop
 
 	public static MivaDex.ElviVan.StarPrinterStatus BeginCheckedBlockWithTimeout(IntPtr handle, uint timeoutMillis)
 	{
-		PrinterStatusBuffer spr = default(PrinterStatusBuffer);
-		if (InvokeBeginCheckedBlockWithTimeout(handle, ref spr, 2u, timeoutMillis) == 0)
+		PrinterStatusBuffer status = default(PrinterStatusBuffer);
+		if (InvokeBeginCheckedBlockWithTimeout(handle, ref status, 2u, timeoutMillis) == 0)
 		{
 			throw new MivaDex.ElviVan.PortException("Native BeginCheckedBlock operation failed.");
 		}
-		return ToPrinterStatus(spr);
+		return ToPrinterStatus(status);
 	}
 
 	private static int InvokeBeginCheckedBlockWithTimeout(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis)
@@ -433,12 +433,12 @@ internal sealed class StarPortInterop
 
 	public static MivaDex.ElviVan.StarPrinterStatus EndCheckedBlockStatus(IntPtr handle)
 	{
-		PrinterStatusBuffer spr = default(PrinterStatusBuffer);
-		if (InvokeEndCheckedBlock(handle, ref spr, 2u) == 0)
+		PrinterStatusBuffer status = default(PrinterStatusBuffer);
+		if (InvokeEndCheckedBlock(handle, ref status, 2u) == 0)
 		{
 			throw new MivaDex.ElviVan.PortException("Native EndCheckedBlock operation failed.");
 		}
-		return ToPrinterStatus(spr);
+		return ToPrinterStatus(status);
 	}
 
 	private static int InvokeEndCheckedBlock(IntPtr handle, ref PrinterStatusBuffer status, uint level)
@@ -461,12 +461,12 @@ internal sealed class StarPortInterop
 
 	public static MivaDex.ElviVan.StarPrinterStatus EndCheckedBlockWithTimeout(IntPtr handle, uint timeoutMillis)
 	{
-		PrinterStatusBuffer spr = default(PrinterStatusBuffer);
-		if (InvokeEndCheckedBlockWithTimeout(handle, ref spr, 2u, timeoutMillis) == 0)
+		PrinterStatusBuffer status = default(PrinterStatusBuffer);
+		if (InvokeEndCheckedBlockWithTimeout(handle, ref status, 2u, timeoutMillis) == 0)
 		{
 			throw new MivaDex.ElviVan.PortException("Native EndCheckedBlock operation failed.");
 		}
-		return ToPrinterStatus(spr);
+		return ToPrinterStatus(status);
 	}
 
 	private static int InvokeEndCheckedBlockWithTimeout(IntPtr handle, ref PrinterStatusBuffer status, uint level, uint timeoutMillis)
