@@ -218,7 +218,7 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
     private String LoadIOSPortNameCapability()
     {
-        String bluetoothDeviceName = null;
+        String iosPortName = null;
 
         byte[] cmd = { 0x1b, 0x1c, 0x26, 0x52, 0x34 }; // ESC FS & R 4
         port.WritePort(cmd, 0, (uint)cmd.Length);
@@ -235,10 +235,10 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
             string responseString = System.Text.Encoding.ASCII.GetString(ret);
             responseString = responseString.Substring(cmd.Length);
 
-            bluetoothDeviceName = responseString.Substring(0, responseString.Length - 1);
+            iosPortName = responseString.Substring(0, responseString.Length - 1);
         }
 
-        return bluetoothDeviceName;
+        return iosPortName;
     }
 
     #endregion
@@ -356,7 +356,7 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
     private bool LoadDiscoveryPermissionCapability()
     {
-        bool isAutoConnect = false;
+        bool isDiscoveryPermission = false;
 
         // Get the supported / not supported of the discovery permission settings.
         byte[] cmd = { 0x1b, 0x1c, 0x26, 0x52, 0x39 }; // ESC FS & R 9
@@ -373,11 +373,11 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
             if (retGetDiscoveryPermission[cmd.Length] == 0x30)
             {
-                isAutoConnect = true;
+                isDiscoveryPermission = true;
             }
         }
 
-        return isAutoConnect;
+        return isDiscoveryPermission;
     }
 
     #endregion
@@ -398,7 +398,7 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
     private bool LoadBluetoothDiagnosticModeCapability()
     {
-        bool isAutoConnect = false;
+        bool isBluetoothDiagnosticMode = false;
 
         // Get the supported / not supported of the bluetooth diagnostic mode settings.
         byte[] cmd = { 0x1b, 0x1c, 0x26, 0x52, 0x3a }; // ESC FS & R :
@@ -415,11 +415,11 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
 
             if (retGetBluetoothDiagnosticMode[cmd.Length] == 0x30)
             {
-                isAutoConnect = true;
+                isBluetoothDiagnosticMode = true;
             }
         }
 
-        return isAutoConnect;
+        return isBluetoothDiagnosticMode;
     }
 
     #endregion
@@ -497,9 +497,9 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
         // Check the matching 0x20 - 0x7e (no including " )
         if (val.Length >= 1 && val.Length <= 16)
         {
-            if (System.Text.RegularExpressions.Regex.IsMatch((String)val, @"^[0-9a-zA-Z;:!?#$%&,.@_\-= \\/\*\+~\^\[\{\(\]\}\)\|]+$"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(val, @"^[0-9a-zA-Z;:!?#$%&,.@_\-= \\/\*\+~\^\[\{\(\]\}\)\|]+$"))
             {
-                mBluetoothDeviceName = val.ToString();
+                mBluetoothDeviceName = val;
             }
             else
             {
@@ -565,9 +565,9 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
         // Check the matching 0x20 - 0x7e (no including " )
         if (val.Length >= 1 && val.Length <= 16)
         {
-            if (System.Text.RegularExpressions.Regex.IsMatch((String)val, @"^[0-9a-zA-Z;:!?#$%&,.@_\-= \\/\*\+~\^\[\{\(\]\}\)\|]+$"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(val, @"^[0-9a-zA-Z;:!?#$%&,.@_\-= \\/\*\+~\^\[\{\(\]\}\)\|]+$"))
             {
-                miOSPortName = val.ToString();
+                miOSPortName = val;
             }
             else
             {
@@ -627,9 +627,9 @@ class PortablePrinterBluetoothPort : BluetoothPortBase
         // Check the matching alphanumeric characters.
         if (val.Length >= 4 && val.Length <= 16)
         {
-            if (System.Text.RegularExpressions.Regex.IsMatch((String)val, @"^[0-9a-zA-Z]+$"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(val, @"^[0-9a-zA-Z]+$"))
             {
-                mPinCode = val.ToString();
+                mPinCode = val;
             }
             else
             {
