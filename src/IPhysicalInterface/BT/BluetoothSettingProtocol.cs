@@ -167,19 +167,19 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       set{ this.SetBluetoothDeviceName(value); }
     } 
  
-    public void SetBluetoothDeviceName(System.String a) 
+    public void SetBluetoothDeviceName(System.String bluetoothDeviceName) 
     {
-      if (a == null) {
+      if (bluetoothDeviceName == null) {
         this.bluetoothDeviceName = null;
         return;
       }
  
-      if (a.Length < 1 || a.Length > 16) {
-        throw new MivaDex.ElviVan.PortException("Invalid bluetooth device name length. length = " + a.Length);
+      if (bluetoothDeviceName.Length < 1 || bluetoothDeviceName.Length > 16) {
+        throw new MivaDex.ElviVan.PortException("Invalid bluetooth device name length. length = " + bluetoothDeviceName.Length);
       }
  
-      if (System.Text.RegularExpressions.Regex.IsMatch(a,"^[0-9a-zA-Z;:!?#$%&,.@_\\-= \\\\/\\*\\+~\\^\\[\\{\\(\\]\\}\\)\\|]+$")) {
-        this.bluetoothDeviceName = a;
+      if (System.Text.RegularExpressions.Regex.IsMatch(bluetoothDeviceName,"^[0-9a-zA-Z;:!?#$%&,.@_\\-= \\\\/\\*\\+~\\^\\[\\{\\(\\]\\}\\)\\|]+$")) {
+        this.bluetoothDeviceName = bluetoothDeviceName;
       } else {
         throw new MivaDex.ElviVan.PortException("Invalid bluetooth device name characters.");
       }
@@ -210,19 +210,19 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       set{ this.SetIOSPortName(value); }
     } 
  
-    public void SetIOSPortName(System.String a) 
+    public void SetIOSPortName(System.String iosPortName) 
     {
-      if (a == null) {
+      if (iosPortName == null) {
         this.iosPortName = null;
         return;
       }
  
-      if (a.Length < 1 || a.Length > 16) {
-        throw new MivaDex.ElviVan.PortException("Invalid iOS port name length. length = " + a.Length);
+      if (iosPortName.Length < 1 || iosPortName.Length > 16) {
+        throw new MivaDex.ElviVan.PortException("Invalid iOS port name length. length = " + iosPortName.Length);
       }
  
-      if (System.Text.RegularExpressions.Regex.IsMatch(a, "^[0-9a-zA-Z;:!?#$%&,.@_\\-= \\\\/\\*\\+~\\^\\[\\{\\(\\]\\}\\)\\|]+$")) {
-        this.iosPortName = a;
+      if (System.Text.RegularExpressions.Regex.IsMatch(iosPortName, "^[0-9a-zA-Z;:!?#$%&,.@_\\-= \\\\/\\*\\+~\\^\\[\\{\\(\\]\\}\\)\\|]+$")) {
+        this.iosPortName = iosPortName;
       } else {
         throw new MivaDex.ElviVan.PortException("Invalid iOS port name characters.");
       }
@@ -250,8 +250,8 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       strBuffer = strBuffer.Substring(strBuffer.IndexOf("\"") + 1);
  
       String cmdStr = "AT*ADIPS=\"" + this.iosPortName + "\"" + strBuffer + ",1\r";
-      System.Byte[] response = System.Text.Encoding.GetEncoding("ASCII").GetBytes(cmdStr);
-      this.port.WritePort(response, 0, (uint)response.Length);
+      System.Byte[] setCommand = System.Text.Encoding.GetEncoding("ASCII").GetBytes(cmdStr);
+      this.port.WritePort(setCommand, 0, (uint)setCommand.Length);
       WaitForOk();
     }
 
@@ -261,19 +261,19 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       set{ this.SetPinCode(value); }
     } 
  
-    public void SetPinCode(System.String a) 
+    public void SetPinCode(System.String pinCode) 
     {
-      if (a == null) {
+      if (pinCode == null) {
         this.pinCode = null;
         return;
       }
  
-      if (a.Length < 4 || a.Length > 16) {
-        throw new MivaDex.ElviVan.PortException("Invalid pincode characters length. length = " + a.Length);
+      if (pinCode.Length < 4 || pinCode.Length > 16) {
+        throw new MivaDex.ElviVan.PortException("Invalid pincode characters length. length = " + pinCode.Length);
       }
  
-      if (System.Text.RegularExpressions.Regex.IsMatch(a, "^[0-9a-zA-Z]+$")) {
-        this.pinCode = a;
+      if (System.Text.RegularExpressions.Regex.IsMatch(pinCode, "^[0-9a-zA-Z]+$")) {
+        this.pinCode = pinCode;
       } else {
         throw new MivaDex.ElviVan.PortException("Invalid pincode characters.");
       }
@@ -297,10 +297,10 @@ internal class StarBluetoothSettings : BluetoothPortBase {
  
     private void LoadAutoConnect() 
     {
-      System.Boolean NRP = IsDefaultConnectEnabled();
-      System.Boolean CP = IsReconnectEnabled();
+      System.Boolean defaultConnect = IsDefaultConnectEnabled();
+      System.Boolean reconnect = IsReconnectEnabled();
  
-      if (NRP == true && CP == true)
+      if (defaultConnect == true && reconnect == true)
         this.AutoConnect = true;
       else
         this.AutoConnect = false;
@@ -319,15 +319,15 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       set{ this.SetSecurityType(value); }
     } 
  
-    public void SetSecurityType(MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity a) 
+    public void SetSecurityType(MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity securityType) 
     {
-      switch (a) {
+      switch (securityType) {
         case MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity.SSP:
         case MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity.PINCODE:
           this.PairingPermission = true; 
           break;
       }
-      this.securityType = a;
+      this.securityType = securityType;
     } 
  
     private void LoadSecurityType() 
@@ -407,7 +407,7 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       set{ this.SetPairingPermission(value); }
     } 
  
-    public void SetPairingPermission(System.Boolean a) 
+    public void SetPairingPermission(System.Boolean pairingPermission) 
     {
       switch (this.SecurityType) {
         case MivaDex.ElviVan.StarBluetoothManager.StarBluetoothSecurity.SSP:
@@ -415,7 +415,7 @@ internal class StarBluetoothSettings : BluetoothPortBase {
           this.pairingPermission = true;
           return;
       }
-      this.pairingPermission = a;
+      this.pairingPermission = pairingPermission;
     } 
  
     private void LoadPairingPermission() 
@@ -465,13 +465,13 @@ internal class StarBluetoothSettings : BluetoothPortBase {
  
       System.Threading.Thread.Sleep(1000);
  
-      System.Byte[] cmd1 = new Byte[]{47, 47, 47};
-      this.port.WritePort(cmd1, 0, (uint)cmd1.Length);
+      System.Byte[] escapeSequence = new Byte[]{47, 47, 47};
+      this.port.WritePort(escapeSequence, 0, (uint)escapeSequence.Length);
  
       System.Threading.Thread.Sleep(1500);
  
-      System.Byte[] cmd2 = System.Text.Encoding.GetEncoding("ASCII").GetBytes("AT*AILBA?\r");
-      this.port.WritePort(cmd2, 0, (uint)cmd2.Length);
+      System.Byte[] localAddressQuery = System.Text.Encoding.GetEncoding("ASCII").GetBytes("AT*AILBA?\r");
+      this.port.WritePort(localAddressQuery, 0, (uint)localAddressQuery.Length);
  
       ReadResponse("*AILBA:", 12);
     }
@@ -547,7 +547,7 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       WaitForOk();
     }
 
-    private System.String ReadResponse(System.String respStr, Int32 sFlag)  {
+    private System.String ReadResponse(System.String respStr, Int32 valueLength)  {
       //The keyword what is used for recognizing response to command like "*AGLN:"
       System.Collections.Generic.List<byte> all = new System.Collections.Generic.List<byte>();
       System.DateTime baseTime = System.DateTime.Now;
@@ -584,11 +584,11 @@ internal class StarBluetoothSettings : BluetoothPortBase {
         }
         Int32 sIdx = response.IndexOf(respStr);
         response = response.Substring(sIdx);
-        if (sFlag == 0) {
+        if (valueLength == 0) {
           return response;
         }
  
-        return response.Substring(0, respStr.Length + sFlag);
+        return response.Substring(0, respStr.Length + valueLength);
       }
     }
 
@@ -596,8 +596,8 @@ internal class StarBluetoothSettings : BluetoothPortBase {
       return ReadResponse(respStr, 0);
     }
 
-    private System.String ReadResponseOfLength(Int32 a) {
-      return ReadResponse(null, a);
+    private System.String ReadResponseOfLength(Int32 length) {
+      return ReadResponse(null, length);
     }
 
     private void WaitForOk() {
@@ -610,11 +610,11 @@ internal class StarBluetoothSettings : BluetoothPortBase {
         throw new MivaDex.ElviVan.PortException("When securityType is PINCODE, autoConnect can not set \"true\".");
     }
 
-    private System.String ExtractQuotedValue(System.String a) 
+    private System.String ExtractQuotedValue(System.String response) 
     {
-      Int32 sIdx = a.IndexOf("\"") + 1;
-      a = a.Substring(sIdx);
-      Int32 eIdx = a.IndexOf("\"");
-      return a.Substring(0, eIdx);
+      Int32 sIdx = response.IndexOf("\"") + 1;
+      response = response.Substring(sIdx);
+      Int32 eIdx = response.IndexOf("\"");
+      return response.Substring(0, eIdx);
     }
 }
