@@ -11,7 +11,7 @@ class TcpDeviceInfo
 	public string MacAddress { get; private set; }
 	public string FirmwareVersion { get; private set; }
 
-	public bool IsValid => DeviceName != null && ModelName != null && IsValidIpAddr(IpAddress) && IsValidBdAddr(MacAddress) && FirmwareVersion != null;
+	public bool IsValid => DeviceName != null && ModelName != null && IsValidIpAddr(IpAddress) && IsValidMacAddr(MacAddress) && FirmwareVersion != null;
 
 	public TcpDeviceInfo(string deviceName, string modelName, string ipAddress, string macAddress, string firmwareVersion)
 	{
@@ -39,8 +39,8 @@ class TcpDeviceInfo
 		return IPAddress.TryParse(ipAddr, out address);
 	}
 
-	private bool IsValidBdAddr(string bdAddr)
+	private bool IsValidMacAddr(string macAddr)
 	{
-		return Regex.IsMatch(bdAddr, @"[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}");
+		return Regex.IsMatch(macAddr, @"[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}");
 	}
 }

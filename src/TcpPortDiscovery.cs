@@ -33,13 +33,13 @@ internal class TcpPortDiscovery : PortFinderBase
 						var worker = new BackgroundWorker();
 						worker.DoWork += (sender, e) =>
 						{
-							var portInfos = GetDeviceInfos(ip.Address, 3000);
-							foreach (var portInfo in portInfos)
+							var deviceInfos = GetDeviceInfos(ip.Address, 3000);
+							foreach (var deviceInfo in deviceInfos)
 							{
-								var work = portInfo.ToPortInfo();
+								var portInfo = deviceInfo.ToPortInfo();
 								lock (_sync)
 								{
-									if (!PortHelper.Contains(work, ret)) ret.Add(work);
+									if (!PortHelper.Contains(portInfo, ret)) ret.Add(portInfo);
 								}
 							}
 						};
@@ -61,7 +61,7 @@ internal class TcpPortDiscovery : PortFinderBase
 		return ret;
 	}
 
-	private static readonly int PortNumberEOL = 22222;
+	private static readonly int SearchPortNumber = 22222;
 	private static readonly byte[] SearchMsg = { 0x53, 0x54, 0x52, 0x5F, 0x42, 0x43, 0x41, 0x53, 0x54, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x52, 0x51, 0x31, 0x2E, 0x30, 0x2E, 0x30, 0x00, 0x00, 0x1C, 0x64, 0x31 };
 
 	/// <summary>
@@ -78,7 +78,7 @@ internal class TcpPortDiscovery : PortFinderBase
 		try
 		{
 			IPEndPoint localEndPoint = new IPEndPoint(ipAddress, 0);
-			IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Broadcast, PortNumberEOL);
+			IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Broadcast, SearchPortNumber);
 
 			socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
@@ -130,7 +130,7 @@ internal class TcpPortDiscovery : PortFinderBase
 
 		try
 		{
-			IPEndPoint ipEndPoint = new IPEndPoint(address, PortNumberEOL);
+			IPEndPoint ipEndPoint = new IPEndPoint(address, SearchPortNumber);
 
 			socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			socket.ReceiveTimeout = timeout;
@@ -249,13 +249,13 @@ internal class TcpPortDiscovery : PortFinderBase
 		DateTime startDT = DateTime.Now;
 		while (true)
 		{
-			var timeSpan = PortHelper.GetRemainingMillis(timeoutSeconds, startDT);
-			if (timeSpan == 0)
+			var remainingMillis = PortHelper.GetRemainingMillis(timeoutSeconds, startDT);
+			if (remainingMillis == 0)
 			{
 				break;
 			}
 
-			client.Client.ReceiveTimeout = timeSpan;
+			client.Client.ReceiveTimeout = remainingMillis;
 
 			bool isBreak = false;
 			try
