@@ -71,19 +71,19 @@ internal class UsbVirtualComDiscovery : PortFinderBase
 
 	private string GetDeviceUsbVendorId(UsbDeviceInfo device)
 	{
-		string friendryName1 = $"{device.Description} ({device.DeviceId})";
-		string ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendryName1);
+		string friendlyName = $"{device.Description} ({device.DeviceId})";
+		string ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendlyName);
 
 		if (PortHelper.IsMatch(ret, ""))
 		{
-			string friendryName2 = $"{device.Description}({device.DeviceId})";
-			ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendryName2);
+			string friendlyNameWithoutSpace = $"{device.Description}({device.DeviceId})";
+			ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendlyNameWithoutSpace);
 		}
 
 		if (PortHelper.IsMatch(ret, ""))
 		{
-			string friendryName3 = $"{device.Description} ({device.DeviceId}) ";
-			ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendryName3);
+			string friendlyNameWithTrailingSpace = $"{device.Description} ({device.DeviceId}) ";
+			ret = PortHelper.FindUsbSerialNumber("FriendlyName", friendlyNameWithTrailingSpace);
 		}
 		return ret;
 	}
