@@ -75,7 +75,7 @@ internal class UsbPrinterDiscovery : PortFinderBase
 		{
 			if (IsTargetPrinter(printQueue) && IsUsbPrinter(printQueue))
 			{
-				string portName = $"{GetPrefix()}{printQueue.FullName.ToString()}";
+				string portName = $"{GetPrefix()}{printQueue.FullName}";
 				string modelName = printQueue.QueueDriver.Name;
 				string deviceUsbId = this.GetDeviceUsbVendorId(printQueue);
 				PortInfo p = new PortInfo(portName, "", modelName, deviceUsbId);
@@ -111,8 +111,8 @@ internal class UsbPrinterDiscovery : PortFinderBase
 	/// <returns>True.if the specified port name is valid; otherwise, false.</returns>
 	private static bool IsValidDeviceStA(string portName)
 	{
-		UsbPrinterDiscovery stauxUsbDevice = new UsbPrinterDiscovery();
-		string matchedAddress = stauxUsbDevice.StripPrefix(portName);
+		UsbPrinterDiscovery finder = new UsbPrinterDiscovery();
+		string matchedAddress = finder.StripPrefix(portName);
 
 		string matchedPrinterName = "";
 
@@ -120,7 +120,7 @@ internal class UsbPrinterDiscovery : PortFinderBase
 		using (System.Printing.PrintQueueCollection printQueues = printServer.GetPrintQueues())
 		foreach (var printQueue in printQueues)
 		{
-			string printQueueFullName = printQueue.FullName.ToString();
+			string printQueueFullName = printQueue.FullName;
 			if (PortHelper.IsMatch(matchedAddress, printQueueFullName))
 			{
 				matchedPrinterName = printQueue.QueueDriver.Name;
@@ -186,8 +186,8 @@ internal class UsbPrinterDiscovery : PortFinderBase
 	{
 		string deviceId = "";
 
-		string matchedAddress = printerQueue.FullName.ToString();
-		string path = $"{"SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\"}{matchedAddress}\\{"PnPData"}";
+		string matchedAddress = printerQueue.FullName;
+		string path = $"SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\{matchedAddress}\\PnPData";
 		object obj = PortHelper.ReadRegistryValue(Registry.LocalMachine, path, "DeviceInstanceId");
 		if (obj != null)
 		{
@@ -201,15 +201,15 @@ internal class UsbPrinterDiscovery : PortFinderBase
 	{
 		string ret = "";
 
-		var tmp = deviceId.LastIndexOf("\\");
-		if (0 <= tmp && (tmp + 1) <= deviceId.Length)
+		var separatorIndex = deviceId.LastIndexOf("\\");
+		if (0 <= separatorIndex && (separatorIndex + 1) <= deviceId.Length)
 		{
-			string matchedDriverInfo = deviceId.Substring(deviceId.LastIndexOf("\\") + 1);
+			string matchedDriverInfo = deviceId.Substring(separatorIndex + 1);
 
-			int tmp2 = matchedDriverInfo.LastIndexOf("&");
-			if (0 <= tmp2)
+			int ampersandIndex = matchedDriverInfo.LastIndexOf("&");
+			if (0 <= ampersandIndex)
 			{
-				ret = matchedDriverInfo.Substring(0, tmp2);
+				ret = matchedDriverInfo.Substring(0, ampersandIndex);
 			}
 		}
 
