@@ -19,9 +19,9 @@ internal class SerialPortDiscovery : PortFinderBase
 		var ret = new List<PortInfo>();
 		// Get registered serial ports from registry
 		var comPortNames = GetRegisteredSerialPorts();
-		foreach (var x in comPortNames)
+		foreach (var comPortName in comPortNames)
 		{
-			var p = new PortInfo($@"{GetPrefix()}{x}", "", "", "");
+			var p = new PortInfo($@"{GetPrefix()}{comPortName}", "", "", "");
 			ret.Add(p);
 		}
 		return ret;
@@ -44,9 +44,9 @@ internal class SerialPortDiscovery : PortFinderBase
 		string subKeyName = "HARDWARE\\DEVICEMAP\\SERIALCOMM";
 
 		// The start of subkey name
-		string[] subKeyNameSrts = { "\\Device\\Serial" };
+		string[] subKeyNameStarts = { "\\Device\\Serial" };
 		int notFoundCount = 0;
-		foreach (var subKeyNameStr in subKeyNameSrts)
+		foreach (var subKeyNameStr in subKeyNameStarts)
 		{
 			for (int i = 0; i < 100; i++)
 			{
