@@ -91,7 +91,7 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
             return;
         }
         ResponseBuffer response = new ResponseBuffer();
-        if (SendQuery(port, response, 1000) != ResponseStatus.Success) {
+        if (SendQuery(port, response, DefaultTimeout) != ResponseStatus.Success) {
             throw new MivaDex.ElviVan.PortException("Fail to get destination infromation.");
         }
         ConfigSettings.MacAddress = response.GetValue(DestinationField.MacAddress);
@@ -307,8 +307,7 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
     public static System.Collections.Generic.List<MivaDex.ElviVan.PortInfo> ListAllPorts() {
         System.Collections.Generic.List<MivaDex.ElviVan.PortInfo> ports = new System.Collections.Generic.List<MivaDex.ElviVan.PortInfo>();
         System.Collections.Generic.List<System.Threading.Thread> threads = new System.Collections.Generic.List<System.Threading.Thread>();
-        int bluetoothCount;
-        bluetoothCount = 0;
+        int bluetoothCount = 0;
         foreach (MivaDex.ElviVan.PrinterInterfaceType type in System.Enum.GetValues(typeof(MivaDex.ElviVan.PrinterInterfaceType))) {
             System.Threading.Thread worker = new System.Threading.Thread(() => {
                 System.Collections.Generic.List<MivaDex.ElviVan.PortInfo> found = ListPortsByInterface(type);
@@ -363,7 +362,7 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
     private static ResponseStatus SendQuery(MivaDex.ElviVan.IPort port, QueryRequest request, int timeoutMilliseconds) {
         try {
             if (port == null) {
-                return ResponseStatus.Timeout2;
+                return ResponseStatus.Timeout;
             }
             byte[] command = request.Command;
             port.WritePort(command, 0U, (uint)command.Length);
@@ -381,12 +380,12 @@ public class PrinterPort : MivaDex.ElviVan.IPort {
                     return ResponseStatus.Success;
                 }
                 if ((uint)(System.Environment.TickCount - (int)start) >= timeoutMilliseconds) {
-                    return ResponseStatus.Timeout2;
+                    return ResponseStatus.Timeout;
                 }
                 System.Threading.Thread.Sleep(10);
             } while (true);
         } catch (MivaDex.ElviVan.PortException) {
-            return ResponseStatus.Timeout2;
+            return ResponseStatus.Timeout;
         }
     }
 

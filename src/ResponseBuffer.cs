@@ -12,7 +12,7 @@ internal enum DestinationField
 internal enum ResponseStatus
 {
 	Success,
-	Timeout2
+	Timeout
 }
 
 internal abstract class QueryRequest
@@ -48,7 +48,7 @@ internal class ResponseBuffer : QueryRequest
 		byte[] response = PortHelper.ExtractResponse(received, Header, Terminator);
 		if (response == null)
 		{
-			return ResponseStatus.Timeout2;
+			return ResponseStatus.Timeout;
 		}
 		values.Clear();
 		foreach (string pair in Encoding.ASCII.GetString(response).Split(','))
