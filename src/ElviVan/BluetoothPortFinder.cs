@@ -207,12 +207,12 @@ internal class BluetoothPortFinder : PortFinderBase
 
 	private string ToHexAddress(ulong value)
 	{
-		string text = value.ToString("x");
-		for (int i = text.Length; i < 12; i++)
+		string hex = value.ToString("x");
+		for (int i = hex.Length; i < 12; i++)
 		{
-			text = "0" + text;
+			hex = "0" + hex;
 		}
-		return text;
+		return hex;
 	}
 
 	private DeviceAddressTable.DeviceAddressEntry FindEntry(BluetoothPortFinder.DeviceRecord record, DeviceAddressTable.DeviceAddressEntry[] entries)
